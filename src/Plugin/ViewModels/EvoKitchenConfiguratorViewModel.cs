@@ -538,7 +538,7 @@ namespace Plugin.App.Wpf.ViewModels
                             this.IsBoosted = true;
                             this.IsStopped = false;
                             break;
-                        case Enums.PointStatus.Paused:
+                        case Enums.PointStatus.Stopped:
                             this.BoostHours = 0;
                             this.StopHours = (int)Math.Ceiling(time / 60.0);
                             this.IsBoosted = false;

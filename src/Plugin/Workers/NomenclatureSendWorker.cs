@@ -17,7 +17,7 @@ namespace Plugin.App.Workers
         private readonly RemoteConfigurationService<EvoKitchenConfig> _configurationService;
         private readonly INomenclatureService _nomenclatureService;
 
-        public NomenclatureSendWorker(INomenclatureService nomenclatureService, RemoteConfigurationService<EvoKitchenConfig> configurationService, ILogger logger) : base(nameof(PingWorker), TimeSpan.FromHours(12), logger: logger)
+        public NomenclatureSendWorker(INomenclatureService nomenclatureService, RemoteConfigurationService<EvoKitchenConfig> configurationService, ILogger logger) : base(nameof(NomenclatureSendWorker), TimeSpan.FromHours(12), logger: logger)
         {
             _configurationService = configurationService;
             _nomenclatureService = nomenclatureService;

@@ -21,7 +21,7 @@ namespace Plugin.App.Workers
         private readonly ICredentials _credentials;
 
         public ProductGroupWorker(ILogger logger, IOperationService operationService, IProductGroupFinderService productGroupFinderService, ICredentials credentials)
-            : base(nameof(CookingWorker), TimeSpan.FromSeconds(12), logger: logger)
+            : base(nameof(ProductGroupWorker), TimeSpan.FromSeconds(12), logger: logger)
         {
             _operationService = operationService;
             _productGroupFinderService = productGroupFinderService;

@@ -155,7 +155,7 @@ namespace Plugin.App.Wpf.Views
 
         private void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
-            ViewModel.LoadConfigCommand.Execute().RunAsync();
+            ViewModel.LoadConfigCommand.Execute().RunAsync(System.Threading.CancellationToken.None);
             if (KPTEnabledCheckBox.IsChecked == true)
                 EnableKitchenUI();
 

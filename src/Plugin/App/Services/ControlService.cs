@@ -19,7 +19,7 @@ public sealed class ControlService : IControlService
         _logger = logger;
     }
 
-    public (PointStatus Status, int Minutes, float Ratio) GetStatus()
+    public (PointStatus status, int minutes, float ratio) GetStatus()
     {
         try
         {
