@@ -6,6 +6,8 @@ using System.Reactive.Disposables;
 using System.Reflection;
 using Autofac;
 using LazyCache;
+using LazyCache.Providers;
+using Microsoft.Extensions.Caching.Memory;
 using Plugin.Sdk.Attributes;
 using Plugin.Sdk.Interfaces;
 using Plugin.Sdk.Models;
@@ -53,7 +55,8 @@ namespace Plugin.Sdk.Impl
                 builder.RegisterInstance(FrontServices.Notifications).As<INotificationService>();
                 builder.RegisterInstance(FrontServices.Credentials).As<ICredentials>();
                 builder.Register(_ => _logger).As<ILogger>();
-                builder.RegisterInstance(new CachingService()).As<IAppCache>();
+                var cache = new MemoryCache(new MemoryCacheOptions());
+                builder.RegisterInstance(new CachingService(new MemoryCacheProvider(cache))).As<IAppCache>();
                 builder.RegisterInstance(new GeneralTerminalInfo(FrontServices.Operations.GetHostTerminalsGroup().Id, configDirectory));
                 builder.RegisterInstance(constants).AsSelf().As<GeneralConstantsService>();
                 if (ConnectionWithMq)
