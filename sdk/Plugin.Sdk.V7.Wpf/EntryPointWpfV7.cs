@@ -55,8 +55,7 @@ namespace Plugin.Sdk.Impl
                 builder.RegisterInstance(FrontServices.Notifications).As<INotificationService>();
                 builder.RegisterInstance(FrontServices.Credentials).As<ICredentials>();
                 builder.Register(_ => _logger).As<ILogger>();
-                var cache = new MemoryCache(new MemoryCacheOptions());
-                builder.RegisterInstance(new CachingService(new MemoryCacheProvider(cache))).As<IAppCache>();
+                builder.RegisterInstance(new CachingService(new MemoryCacheProvider(new MemoryCache(new MemoryCacheOptions())))).As<IAppCache>();
                 builder.RegisterInstance(new GeneralTerminalInfo(FrontServices.Operations.GetHostTerminalsGroup().Id, configDirectory));
                 builder.RegisterInstance(constants).AsSelf().As<GeneralConstantsService>();
                 if (ConnectionWithMq)
