@@ -34,10 +34,7 @@ namespace FrontHost
 
             var pluginPath = Path.GetFullPath(args[0]);
             var front = new Front(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "front.json"), Console.In, Console.Out);
-            FrontServices.Operations = front;
-            FrontServices.Notifications = front;
-            FrontServices.Credentials = new Credentials();
-            FrontServices.ConfigDirectory = Directory.CreateDirectory(args.Length > 1 ? args[1] : "config").FullName;
+            HandServices(front, Directory.CreateDirectory(args.Length > 1 ? args[1] : "config").FullName);
 
             AppDomain.CurrentDomain.AssemblyResolve += (_, e) =>
             {
@@ -63,6 +60,15 @@ namespace FrontHost
             }
             Console.WriteLine("Плагин выгружен.");
             return 0;
+        }
+
+        /// <summary>iikoFront's part before it creates the plugin: its services and the plugin's config folder.</summary>
+        public static void HandServices(Front front, string configDirectory)
+        {
+            FrontServices.Operations = front;
+            FrontServices.Notifications = front;
+            FrontServices.Credentials = new Credentials();
+            FrontServices.ConfigDirectory = configDirectory;
         }
 
         /// <summary>Creates the assembly's class that implements the host's plugin interface.</summary>

@@ -149,16 +149,16 @@ namespace KitchenServer
                     (point.BoostedUntil, point.BoostRatio) = (null, 0);
                     return (200, null, "unboosted");
                 case "POST /api/orders":
-                    var orders = Read<OrdersBody>(body).Orders ?? throw new InvalidOperationException("no orders");
-                    foreach (var order in orders)
+                    var orders = (Read<OrdersBody>(body).Orders ?? throw new InvalidOperationException("no orders"))
+                                 .Select(order => (order, key: Read<OrderKey>(order.GetRawText()))).ToList();
+                    foreach (var (order, key) in orders)
                     {
-                        var key = Read<OrderKey>(order.GetRawText());
                         if (!point.Orders.TryGetValue(key.Id, out var kept) || Read<OrderKey>(kept.GetRawText()).VersionId <= key.VersionId)
                         {
                             point.Orders[key.Id] = order.Clone();
                         }
                     }
-                    return (204, null, "orders " + string.Join(", ", orders.Select(order => Read<OrderKey>(order.GetRawText()).ToString())));
+                    return (204, null, "orders " + string.Join(", ", orders.Select(pair => pair.key)));
                 case "POST /api/menu/categories":
                     point.Categories = Read<List<JsonElement>>(body);
                     return (200, null, $"{point.Categories.Count} categories");

@@ -12,7 +12,6 @@ using Clients.EvoKitchen.Models;
 using FrontHost;
 using Plugin.Sdk.Services;
 using Plugin.Sdk.Wpf;
-using Resto.Front.Api;
 using Resto.Front.Api.Data.Orders;
 using RestSharp;
 using Xunit;
@@ -52,10 +51,7 @@ namespace Plugin.Tests
 
             Output = new StringWriter();
             Front = new Front(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "front.json"), new StringReader(typed), Output);
-            FrontServices.Operations = Front;
-            FrontServices.Notifications = Front;
-            FrontServices.Credentials = new Credentials();
-            FrontServices.ConfigDirectory = ConfigDirectory;
+            Program.HandServices(Front, ConfigDirectory);
             _plugin = new EntryPoint();
         }
 
@@ -137,10 +133,6 @@ namespace Plugin.Tests
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             return port;
-        }
-
-        private sealed class Credentials : Resto.Front.Api.Data.Security.ICredentials
-        {
         }
     }
 }
