@@ -36,6 +36,7 @@ namespace Plugin.Tests
 
             Assert.Equal(2, Regex.Matches(harness.Log, "Проверка прав администратора: .* отказано").Count);
             Assert.DoesNotContain("Открывается окно", harness.Log);
+            Assert.DoesNotContain("[ERR]", harness.Log); // the handler logs what fails past the check: without a display, the dialog before it opens
         }
 
         [Fact]

@@ -59,6 +59,11 @@ namespace Plugin.Tests
             var unlisted = harness.Delivery("Телефон", "101", minutes: 0);
             var notDue = harness.Delivery("EVO", "101", minutes: 60);
 
+            harness.SaveConfig(config => config.AutomaticCookingEnabled = false);
+            worker.Elapsed();
+            Assert.All(harness.Current(due).Items, item => Assert.Null(item.PrintTime));
+
+            harness.SaveConfig(config => config.AutomaticCookingEnabled = true);
             worker.Elapsed();
             Assert.All(harness.Current(due).Items, item => Assert.Equal(OrderItemStatus.Printed, item.Status));
             Assert.All(harness.Current(due).Items, item => Assert.NotNull(item.PrintTime));

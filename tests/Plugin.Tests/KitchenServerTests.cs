@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Text.Json;
-using System.Threading;
 using Autofac;
 using Plugin.App.Enums;
 using Plugin.App.Interfaces;
@@ -92,9 +91,9 @@ namespace Plugin.Tests
                 harness.Worker<OrderSendWorker>().Elapsed();
                 harness.Worker<PingWorker>().Elapsed();
                 harness.Worker<NomenclatureSendWorker>().Elapsed();
-                Thread.Sleep(500);
+                // the ping would run in the background, and a process's first call takes seconds under Mono
+                PluginHarness.HoldsFor(() => harness.ServerState().GetProperty("lastPing").ValueKind == JsonValueKind.Null, seconds: 5);
                 var state = harness.ServerState();
-                Assert.Equal(JsonValueKind.Null, state.GetProperty("lastPing").ValueKind);
                 Assert.Empty(SentOrders(harness));
                 Assert.Empty(state.GetProperty("items").EnumerateArray());
             }

@@ -51,8 +51,9 @@ namespace Plugin.Tests
 
             Output = new StringWriter();
             Front = new Front(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "front.json"), new StringReader(typed), Output);
-            Program.HandServices(Front, ConfigDirectory);
-            _plugin = new EntryPoint();
+            StartPlugin();
+            // the first start stores the XML config in the background: a later save must not be overwritten by it
+            WaitFor(() => Log.Contains("Настройки evo_kitchen_config.json сохранены"));
         }
 
         public Front Front { get; }
@@ -112,6 +113,24 @@ namespace Plugin.Tests
                 Thread.Sleep(100);
             }
             Assert.True(condition(), "timed out");
+        }
+
+        /// <summary>Asserts that the condition holds all the given time: what runs in the background has had that time.</summary>
+        public static void HoldsFor(Func<bool> condition, int seconds)
+        {
+            var until = DateTime.Now.AddSeconds(seconds);
+            while (DateTime.Now < until)
+            {
+                Assert.True(condition());
+                Thread.Sleep(100);
+            }
+        }
+
+        /// <summary>Starts the plugin as FrontHost does, on the config folder.</summary>
+        public void StartPlugin()
+        {
+            Program.HandServices(Front, ConfigDirectory);
+            _plugin = new EntryPoint();
         }
 
         public void StopPlugin()

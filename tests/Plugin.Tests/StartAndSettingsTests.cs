@@ -5,6 +5,7 @@ using System.Text.Json;
 using Autofac;
 using Clients.EvoKitchen.Models;
 using Plugin.App.Interfaces;
+using Plugin.Sdk.Services;
 using Xunit;
 
 namespace Plugin.Tests
@@ -30,12 +31,10 @@ namespace Plugin.Tests
         }
 
         [Fact]
-        public void FirstStart_StoresTheOldXmlConfigThroughTheTerminalService_WithTheMissingValuesFilled()
+        public void FirstStart_StoresTheOldXmlConfigThroughTheTerminalService_WithTheMissingValuesFilled_LaterStartsReadIt()
         {
             using var harness = new PluginHarness();
             var path = Path.Combine(harness.ConfigDirectory, "TerminalService", PluginHarness.TerminalGroup.ToString(), "evo_kitchen_config.json");
-            PluginHarness.WaitFor(() => File.Exists(path) && File.ReadAllText(path).TrimEnd().EndsWith("}"));
-
             var config = JsonSerializer.Deserialize<EvoKitchenConfig>(File.ReadAllText(path));
             Assert.Equal(harness.ServerUrl, config.Server);
             Assert.True(config.KitchenTableEnabled);
@@ -43,6 +42,13 @@ namespace Plugin.Tests
             Assert.Equal(PluginHarness.TerminalGroup.ToString(), config.Token);
             Assert.True(config.AutomaticCookingEnabled);
             Assert.Equal(new[] { "EVO", "EVO WEB", "EVO IOS", "EVO ANDROID" }, config.SourcesForCooking);
+
+            // later starts read the stored config, which a user may have edited in the meantime
+            harness.StopPlugin();
+            config.Server = harness.ServerUrl + "kitchen/";
+            File.WriteAllText(path, JsonSerializer.Serialize(config));
+            harness.StartPlugin();
+            Assert.Equal(harness.ServerUrl + "kitchen/", harness.Container.Resolve<RemoteConfigurationService<EvoKitchenConfig>>().Get().Server);
         }
 
         [Fact]
