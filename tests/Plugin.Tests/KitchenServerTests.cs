@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Text.Json;
+using System.Threading;
 using Autofac;
 using Plugin.App.Enums;
 using Plugin.App.Interfaces;
@@ -91,9 +92,9 @@ namespace Plugin.Tests
                 harness.Worker<OrderSendWorker>().Elapsed();
                 harness.Worker<PingWorker>().Elapsed();
                 harness.Worker<NomenclatureSendWorker>().Elapsed();
-                // the ping would run in the background, and a process's first call takes seconds under Mono
-                PluginHarness.HoldsFor(() => harness.ServerState().GetProperty("lastPing").ValueKind == JsonValueKind.Null, seconds: 5);
+                Thread.Sleep(5000); // the ping would run in the background, and a process's first call takes seconds under Mono
                 var state = harness.ServerState();
+                Assert.Equal(JsonValueKind.Null, state.GetProperty("lastPing").ValueKind);
                 Assert.Empty(SentOrders(harness));
                 Assert.Empty(state.GetProperty("items").EnumerateArray());
             }

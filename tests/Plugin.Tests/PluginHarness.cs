@@ -115,17 +115,6 @@ namespace Plugin.Tests
             Assert.True(condition(), "timed out");
         }
 
-        /// <summary>Asserts that the condition holds all the given time: what runs in the background has had that time.</summary>
-        public static void HoldsFor(Func<bool> condition, int seconds)
-        {
-            var until = DateTime.Now.AddSeconds(seconds);
-            while (DateTime.Now < until)
-            {
-                Assert.True(condition());
-                Thread.Sleep(100);
-            }
-        }
-
         /// <summary>Starts the plugin as FrontHost does, on the config folder.</summary>
         public void StartPlugin()
         {
