@@ -202,6 +202,7 @@ namespace Resto.Front.Api.Data.Orders
         IOrderCompoundItemComponent SecondaryComponent { get; }
         decimal Amount { get; }
         DateTime? CookingStartTime { get; }
+        DateTime? CookingFinishTime { get; }
         TimeSpan? CookingTime { get; }
     }
 

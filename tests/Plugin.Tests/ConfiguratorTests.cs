@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Text.RegularExpressions;
@@ -25,6 +27,9 @@ namespace Plugin.Tests
             Assert.Equal(new[] { "Пицца", "Напитки" }, groups.Select(group => group.Name));
             Assert.Equal(new[] { true, false }, groups.Select(group => group.Selected));
             Assert.Equal("Острая пицца", Assert.Single(groups[0].Children).Name);
+
+            harness.SaveConfig(config => config.AllowedProductGroups = new List<Guid> { PluginHarness.Drinks });
+            Assert.Equal(new[] { false, true }, harness.Container.Resolve<IProductGroupService>().GetProductGroups().Select(group => group.Selected));
         }
 
         [Fact]
@@ -69,6 +74,9 @@ namespace Plugin.Tests
             viewModel.StopHours = 2;
             viewModel.StartStopTimeCommand.Execute().Wait();
             Assert.Equal(120, harness.ServerState().GetProperty("status").GetProperty("pausedFor").GetInt32());
+
+            harness.SaveConfig(config => config.AllowedProductGroups = null); // a stored config may hold no list
+            viewModel.LoadConfigCommand.Execute().Wait();
         }
 
         private sealed class TestScreen : IScreen

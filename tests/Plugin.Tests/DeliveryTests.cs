@@ -12,10 +12,11 @@ namespace Plugin.Tests
         public void NewDeliveryOrder_GetsTheDurationOfItsExternalData()
         {
             using var harness = new PluginHarness();
-            var order = harness.Delivery("EVO", "101", duration: "25");
+            var order = harness.Delivery("EVO", "101", comment: "Позвонить заранее", duration: "25");
 
-            PluginHarness.WaitFor(() => harness.Current(order).Duration.HasValue);
+            PluginHarness.WaitFor(() => harness.Log.Contains($"Для заказа {order.Number}:")); // the duration, then the comment
             Assert.Equal(TimeSpan.FromMinutes(25), harness.Current(order).Duration);
+            Assert.Equal("Позвонить заранее", harness.Current(order).Comment);
         }
 
         [Fact]

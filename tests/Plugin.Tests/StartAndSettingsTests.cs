@@ -59,6 +59,7 @@ namespace Plugin.Tests
             var finder = harness.Container.Resolve<IProductGroupFinderService>();
             Assert.False(finder.IsOrderProductGroupsAllowed(order.Items));
 
+            harness.SaveConfig(config => config.AllowedProductGroups = null); // a stored config may hold no list
             harness.SaveConfig(config => config.AllowedProductGroups = new List<Guid> { PluginHarness.Pizza, PluginHarness.Drinks });
             Assert.True(finder.IsOrderProductGroupsAllowed(order.Items));
         }

@@ -77,7 +77,7 @@ namespace Plugin.App.EventHandlers
                 }
 
                 //Получение очищенного коммента
-                string newComment = String.Empty;
+                string newComment = deliveryOrder.Comment ?? String.Empty;
                 if (duration == 0)
                 {
                     string comment = deliveryOrder.Comment ?? "";

@@ -225,6 +225,8 @@ namespace Plugin.App.Services
                                Price = item.PrimaryComponent.Price,
                                Status = GetItemStatus(item),
                                CookingStartTime = item.CookingStartTime,
+                               CookingFinishTime = item.CookingFinishTime,
+                               CategoryId = item.PrimaryComponent.Product.Category?.Id
                            };
             if (item.CookingTime.HasValue)
             {

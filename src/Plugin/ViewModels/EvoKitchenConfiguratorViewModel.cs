@@ -143,7 +143,7 @@ namespace Plugin.App.Wpf.ViewModels
                 AutomaticCookingEnabled = _config.AutomaticCookingEnabled ?? true;
                 SourceForCookingList = new ObservableCollection<string>(_config.SourcesForCooking);
 
-                var allowedIds = new HashSet<Guid>(_config.AllowedProductGroups);
+                var allowedIds = new HashSet<Guid>(_config.AllowedProductGroups ?? new List<Guid>());
                 this.ApplyAllowedSelections(this._originalGroups, allowedIds);
 
                 ProductGroupList.Clear();

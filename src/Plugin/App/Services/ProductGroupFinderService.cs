@@ -36,9 +36,10 @@ public sealed class ProductGroupFinderService : IDisposable, IProductGroupFinder
         _allowedGroups = _configurationService.Get().AllowedProductGroups ?? new List<Guid>();
         _categoriesUpdater = _configurationService.Changed.Subscribe(x =>
         {
-            if (!x.AllowedProductGroups.SequenceEqual(_allowedGroups))
+            var allowedGroups = x.AllowedProductGroups ?? new List<Guid>();
+            if (!allowedGroups.SequenceEqual(_allowedGroups))
             {
-                _allowedGroups = x.AllowedProductGroups;
+                _allowedGroups = allowedGroups;
                 GetAllowedProductsFromProductGroupList();
             }
         });

@@ -39,14 +39,15 @@ public sealed class ProductGroupService : IProductGroupService
     /// </summary>
     public List<ProductGroupCheckboxModel> GetProductGroups(EvoKitchenConfig? config = null)
     {
-        var result = _cache.GetOrAdd("Terminal Product Groups", entry =>
+        config ??= _configurationService.Get();
+        // the tree is cached per selection: its Selected flags come from the config
+        var result = _cache.GetOrAdd($"Terminal Product Groups {string.Join(",", config.AllowedProductGroups ?? new List<Guid>())}", entry =>
         {
             var stopwatch = new Stopwatch();
             stopwatch.Start();
 
             try
             {
-                config ??= _configurationService.Get();
                 var sections = _operationService.GetTerminalsGroupRestaurantSections(_operationService.GetHostTerminalsGroup());
                 
                 return _operationService.GetProductGroups()
