@@ -89,7 +89,7 @@ namespace Plugin.App.EventHandlers
                         newComment = comment.Replace(matches[0].Value, "");
                         if (!Int32.TryParse(matches[0].Value.Replace("%", "").Replace("duration:", ""), out duration))
                         {
-                            _logger.Error("Не удалось получить числовое значение duration: {DurationStr}", durationStr);
+                            _logger.Error("Не удалось получить числовое значение duration: {DurationStr}", matches[0].Value);
                         }
                     }
                     else
