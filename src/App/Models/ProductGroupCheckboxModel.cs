@@ -14,7 +14,7 @@ namespace Plugin.App.Models
         [Reactive]
         public Guid Id { get; set; }
         [Reactive]
-        public Guid ParrentId { get; set; }
+        public Guid ParentId { get; set; }
         [Reactive]
         public Boolean Selected { get; set; }
         [Reactive]
@@ -22,13 +22,13 @@ namespace Plugin.App.Models
 
         public ProductGroupCheckboxModel() { }
 
-        public ProductGroupCheckboxModel(Resto.Front.Api.Data.Assortment.IProductGroup firstGroup, List<Guid> selectedIds, IOperationService operationService)
+        public ProductGroupCheckboxModel(Resto.Front.Api.Data.Assortment.IProductGroup productGroup, List<Guid> selectedIds, IOperationService operationService)
         {
-            Name = firstGroup.Name;
-            Id = firstGroup.Id;
-            Selected = selectedIds?.Contains(firstGroup.Id) ?? false;
+            Name = productGroup.Name;
+            Id = productGroup.Id;
+            Selected = selectedIds?.Contains(productGroup.Id) ?? false;
             Children = new ObservableCollection<ProductGroupCheckboxModel>(
-                        operationService.TryGetChildGroupsByProductGroup(firstGroup)
+                        operationService.TryGetChildGroupsByProductGroup(productGroup)
                             .ToList()
                             .Select(x => new ProductGroupCheckboxModel(x, selectedIds, operationService))
                         );
@@ -39,7 +39,7 @@ namespace Plugin.App.Models
             Id = original.Id;
             Name = original.Name;
             Selected = original.Selected;
-            ParrentId = original.ParrentId;
+            ParentId = original.ParentId;
             Children = new ObservableCollection<ProductGroupCheckboxModel>(original.Children?.Select(child => new ProductGroupCheckboxModel(child)) ?? Enumerable.Empty<ProductGroupCheckboxModel>());
         }
 

@@ -1,13 +1,12 @@
 using System;
 using System.Linq;
+using Clients.EvoKitchen.Models.Order;
 using Plugin.App.Interfaces;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Brd;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Organization;
 using Serilog;
-using IClient = Clients.EvoKitchen.Models.Order.OrderSummary;
-using IItem = Clients.EvoKitchen.Models.Order.OrderItem;
 
 namespace Plugin.App.Services
 {
@@ -24,7 +23,7 @@ namespace Plugin.App.Services
         }
 
         /// <inheritdoc />
-        public IClient ConvertToKPTOrder(IOrder order)
+        public OrderSummary ConvertToKPTOrder(IOrder order)
         {
             if (order is IDeliveryOrder deliveryOrder)
             {
@@ -36,11 +35,11 @@ namespace Plugin.App.Services
             }
         }
 
-        private IClient ConvertFromDeliveryOrder(IDeliveryOrder order)
+        private OrderSummary ConvertFromDeliveryOrder(IDeliveryOrder order)
         {
             try
             {
-                var result = new IClient
+                var result = new OrderSummary
                              {
                                  ServiceType = GetStringServiceType(order),
                                  Id = order.Id,
@@ -65,31 +64,31 @@ namespace Plugin.App.Services
             {
                 _logger.Error(e, "An error occurred while converting the delivery order for sending: {ErrorMessage}",
                               e.Message);
-                return new IClient {Id = order.Id, Number = order.Number, VersionId = order.Revision};
+                return new OrderSummary {Id = order.Id, Number = order.Number, VersionId = order.Revision};
             }
         }
 
-        private IClient ConvertFromHallOrder(IOrder order)
+        private OrderSummary ConvertFromHallOrder(IOrder order)
         {
             try
             {
-                IClient result = new IClient
-                                 {
-                                     ServiceType = GetStringServiceType(order),
-                                     Id = order.Id,
-                                     Number = order.Number,
-                                     VersionId = order.Revision,
-                                     Items = order.Items?.Select(item => ConvertToKPTItem(item)).ToList(),
-                                     CreateTime = order.OpenTime.ToString("yyyy-MM-ddTHH:mm:sszzz"),
-                                     Status = GetStringStatus(order.Status)
-                                 };
+                OrderSummary result = new OrderSummary
+                                      {
+                                          ServiceType = GetStringServiceType(order),
+                                          Id = order.Id,
+                                          Number = order.Number,
+                                          VersionId = order.Revision,
+                                          Items = order.Items?.Select(item => ConvertToKPTItem(item)).ToList(),
+                                          CreateTime = order.OpenTime.ToString("yyyy-MM-ddTHH:mm:sszzz"),
+                                          Status = GetStringStatus(order.Status)
+                                      };
                 return result;
             }
             catch (Exception e)
             {
                 _logger.Error(e, "An error occurred while converting the order for sending: {ErrorMessage}",
                               e.Message);
-                return new IClient {Id = order.Id, Number = order.Number, VersionId = order.Revision};
+                return new OrderSummary {Id = order.Id, Number = order.Number, VersionId = order.Revision};
             }
         }
 
@@ -172,7 +171,7 @@ namespace Plugin.App.Services
             return null;
         }
 
-        private IItem ConvertToKPTItem(IOrderRootItem rootItem)
+        private OrderItem ConvertToKPTItem(IOrderRootItem rootItem)
         {
             if (rootItem is IOrderProductItem productItem)
             {
@@ -190,21 +189,21 @@ namespace Plugin.App.Services
             return null;
         }
 
-        private IItem ConvertFromProductItem(IOrderProductItem item)
+        private OrderItem ConvertFromProductItem(IOrderProductItem item)
         {
-            IItem result = new IItem
-                           {
-                               Id = item.Id,
-                               ProductId = item.Product.Id,
-                               Number = item.Product.Number,
-                               Name = item.Product.Name,
-                               Amount = item.Amount,
-                               Price = item.Price,
-                               Status = GetItemStatus(item),
-                               CookingStartTime = item.CookingStartTime,
-                               CookingFinishTime = item.CookingFinishTime,
-                               CategoryId = item.Product.Category?.Id
-                           };
+            OrderItem result = new OrderItem
+                               {
+                                   Id = item.Id,
+                                   ProductId = item.Product.Id,
+                                   Number = item.Product.Number,
+                                   Name = item.Product.Name,
+                                   Amount = item.Amount,
+                                   Price = item.Price,
+                                   Status = GetItemStatus(item),
+                                   CookingStartTime = item.CookingStartTime,
+                                   CookingFinishTime = item.CookingFinishTime,
+                                   CategoryId = item.Product.Category?.Id
+                               };
             if (item.CookingTime.HasValue)
             {
                 result.CookingTime = Convert.ToInt32(item.CookingTime.Value.TotalSeconds);
@@ -213,21 +212,21 @@ namespace Plugin.App.Services
             return result;
         }
 
-        private IItem ConvertFromCompoundItem(IOrderCompoundItem item)
+        private OrderItem ConvertFromCompoundItem(IOrderCompoundItem item)
         {
-            IItem result = new IItem
-                           {
-                               Id = item.Id,
-                               ProductId = item.PrimaryComponent.Product.Id,
-                               Number = item.PrimaryComponent.Product.Number,
-                               Name = item.PrimaryComponent.Product.Name,
-                               Amount = item.Amount,
-                               Price = item.PrimaryComponent.Price,
-                               Status = GetItemStatus(item),
-                               CookingStartTime = item.CookingStartTime,
-                               CookingFinishTime = item.CookingFinishTime,
-                               CategoryId = item.PrimaryComponent.Product.Category?.Id
-                           };
+            OrderItem result = new OrderItem
+                               {
+                                   Id = item.Id,
+                                   ProductId = item.PrimaryComponent.Product.Id,
+                                   Number = item.PrimaryComponent.Product.Number,
+                                   Name = item.PrimaryComponent.Product.Name,
+                                   Amount = item.Amount,
+                                   Price = item.PrimaryComponent.Price,
+                                   Status = GetItemStatus(item),
+                                   CookingStartTime = item.CookingStartTime,
+                                   CookingFinishTime = item.CookingFinishTime,
+                                   CategoryId = item.PrimaryComponent.Product.Category?.Id
+                               };
             if (item.CookingTime.HasValue)
             {
                 result.CookingTime = Convert.ToInt32(item.CookingTime.Value.TotalSeconds);
@@ -236,13 +235,13 @@ namespace Plugin.App.Services
             return result;
         }
 
-        private IItem ConvertFromServiceItem(IOrderServiceItem item)
+        private OrderItem ConvertFromServiceItem(IOrderServiceItem item)
         {
-            IItem result = new IItem
-                           {
-                               Id = item.Id,
-                               Status = GetItemStatus(item)
-                           };
+            OrderItem result = new OrderItem
+                               {
+                                   Id = item.Id,
+                                   Status = GetItemStatus(item)
+                               };
             return result;
         }
 

@@ -79,8 +79,8 @@ namespace Plugin.App.Workers
                 }
             }
 
-            var bl = PluginContext.Container.Resolve<IOrderService>();
-            if (bl.TrySendOrders(latestOrders))
+            var orderService = PluginContext.Container.Resolve<IOrderService>();
+            if (orderService.TrySendOrders(latestOrders))
             {
                 _revision = GetLatestRevision(latestOrders);
                 Logger.Information("[{WorkerName}] Last revision updated to: {Revision}", nameof(OrderSendWorker), _revision);
@@ -147,13 +147,13 @@ namespace Plugin.App.Workers
         {
             if (orders == null)
             {
-                var r = 0;
+                var revision = 0;
 
                 try
                 {
-                    r = _operationService.GetOrders().Max(x => x.Revision);
-                    Logger.Information("[{WorkerName}] Last revision is {revision}", nameof(OrderSendWorker), r);
-                    return r;
+                    revision = _operationService.GetOrders().Max(x => x.Revision);
+                    Logger.Information("[{WorkerName}] Last revision is {revision}", nameof(OrderSendWorker), revision);
+                    return revision;
                 }
                 catch (InvalidOperationException)
                 {
@@ -164,7 +164,7 @@ namespace Plugin.App.Workers
                     Logger.Error(exception, "[{WorkerName}] While getting the latest revision, an unexpected error occurred.: {ErrorMessage}", nameof(OrderSendWorker), exception.Message);
                 }
 
-                return r;
+                return revision;
             }
             return orders.Max(x => x.Revision);
         }

@@ -315,7 +315,7 @@ namespace Plugin.App.Wpf.ViewModels
             }, RxApp.MainThreadScheduler);
         }
 
-        public IObservable<Unit> AddTerminal()
+        public IObservable<Unit> AddSource()
         {
             return Observable.Start(() =>
             {
@@ -395,7 +395,7 @@ namespace Plugin.App.Wpf.ViewModels
             }).DisposeWith(_disposables);
             RemoveSourceCommand = ReactiveCommand.Create<string>(item => this.SourceForCookingList.Remove(item));
             AddSourceCommand = ReactiveCommand
-                .CreateFromObservable(AddTerminal, this.WhenAnyValue(x => x.SourceForCooking).Select(x => !string.IsNullOrWhiteSpace(x)))
+                .CreateFromObservable(AddSource, this.WhenAnyValue(x => x.SourceForCooking).Select(x => !string.IsNullOrWhiteSpace(x)))
                 .DisposeWith(_disposables);
 
             this.IsUpdatingFromServer = true;
@@ -450,7 +450,7 @@ namespace Plugin.App.Wpf.ViewModels
                 {
                     Id = original.Id,
                     Name = original.Name,
-                    ParrentId = original.ParrentId,
+                    ParentId = original.ParentId,
                     Selected = original.Selected,
                     Children = new ObservableCollection<ProductGroupCheckboxModel>(filteredChildren)
                 };
