@@ -17,7 +17,7 @@ using Polly;
 namespace Plugin.App.EventHandlers
 {
     /// <summary>
-    /// . Обработчик создания заказов
+    /// Обработчик создания заказов
     /// </summary>
     [Precreation]
     public sealed class CreateDeliveryOrderHandler : IEventsHandler

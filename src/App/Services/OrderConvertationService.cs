@@ -72,17 +72,16 @@ namespace Plugin.App.Services
         {
             try
             {
-                OrderSummary result = new OrderSummary
-                                      {
-                                          ServiceType = GetStringServiceType(order),
-                                          Id = order.Id,
-                                          Number = order.Number,
-                                          VersionId = order.Revision,
-                                          Items = order.Items?.Select(item => ConvertToKPTItem(item)).ToList(),
-                                          CreateTime = order.OpenTime.ToString("yyyy-MM-ddTHH:mm:sszzz"),
-                                          Status = GetStringStatus(order.Status)
-                                      };
-                return result;
+                return new OrderSummary
+                       {
+                           ServiceType = GetStringServiceType(order),
+                           Id = order.Id,
+                           Number = order.Number,
+                           VersionId = order.Revision,
+                           Items = order.Items?.Select(item => ConvertToKPTItem(item)).ToList(),
+                           CreateTime = order.OpenTime.ToString("yyyy-MM-ddTHH:mm:sszzz"),
+                           Status = GetStringStatus(order.Status)
+                       };
             }
             catch (Exception e)
             {
@@ -162,11 +161,10 @@ namespace Plugin.App.Services
         {
             if (address != null)
             {
-                string result = $"г. {address.Street?.City?.Name ?? ""}," +
-                                $" {address.Street?.Name ?? ""}" +
-                                $" {address.House ?? ""}" +
-                                $" {address.Entrance ?? ""}";
-                return result;
+                return $"г. {address.Street?.City?.Name ?? ""}," +
+                       $" {address.Street?.Name ?? ""}" +
+                       $" {address.House ?? ""}" +
+                       $" {address.Entrance ?? ""}";
             }
             return null;
         }
@@ -237,12 +235,11 @@ namespace Plugin.App.Services
 
         private OrderItem ConvertFromServiceItem(IOrderServiceItem item)
         {
-            OrderItem result = new OrderItem
-                               {
-                                   Id = item.Id,
-                                   Status = GetItemStatus(item)
-                               };
-            return result;
+            return new OrderItem
+                   {
+                       Id = item.Id,
+                       Status = GetItemStatus(item)
+                   };
         }
 
         private string GetItemStatus(IOrderRootItem item)

@@ -55,7 +55,7 @@ namespace Plugin.App.Services.Configs
 
             if (needSave)
             {
-                var task = Task.Run( () =>Save(config));
+                Task.Run(() => Save(config));
             }
             return config;
         }
